@@ -46,7 +46,7 @@ namespace Brimeto.Connect.Client.Common.Http
             params DelegatingHandler[] handlers)
             : this(HttpClientFactory.CreatePipeline(
                 innerHandler: innerHandler ?? DefaultHandlerFactory.Invoke(),
-                handlers: handlers.AsEnumerable<DelegatingHandler>()))
+                handlers: handlers))
         {
         }
         /// <summary>
