@@ -176,14 +176,12 @@ namespace Brimeto.Connect.Client.Common.Http
         /// <param name="version">Version of application to be added.</param>
         public void AddUserAgent(string productName, string version)
         {
-            System.Net.Http.Headers.ProductInfoHeaderValue entry = HttpHeaderExtensions.CreateProductInfoHeader(productName, version);
-            AddUserAgent(entry);
+            AddUserAgent(HttpHeaderExtensions.CreateProductInfoHeader(productName, version));
         }
 
         public void AddUserAgent(string userAgent)
         {
-            System.Net.Http.Headers.ProductInfoHeaderValue entry = System.Net.Http.Headers.ProductInfoHeaderValue.Parse(userAgent);
-            AddUserAgent(entry);
+            AddUserAgent(System.Net.Http.Headers.ProductInfoHeaderValue.Parse(userAgent));
         }
 
         /// <summary>
